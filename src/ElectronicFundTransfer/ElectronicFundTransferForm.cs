@@ -952,6 +952,8 @@ namespace ElectronicFundTransfer
             {
                 updateMsg("Invalid Parameter", 2000);
                 writeToFile(cOutputFile, GetEnumValue(ErroCode.Err_Parameter).ToString());
+                bExit = true;
+                Close();
             }
             else
             {

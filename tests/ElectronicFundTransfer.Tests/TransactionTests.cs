@@ -188,5 +188,13 @@ namespace ElectronicFundTransfer.Tests
         {
             Assert.Equal("-2", Run(Path.Combine(_terminals.Dir, "ttyNone"), "E1 0 0 0 X 01 1000,10000")[0]);
         }
+
+        [Fact]
+        public void TooFewArguments_WritesParameterError_AndEnds()
+        {
+            using (Process program = Process.Start(new ProcessStartInfo("mono", "\"" + Exe + "\" " + Output + " 9600") { UseShellExecute = false }))
+                Assert.True(program.WaitForExit(30000), "the dialog stayed open");
+            Assert.Equal("-1", File.ReadAllLines(Output)[0]);
+        }
     }
 }
