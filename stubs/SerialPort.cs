@@ -4,7 +4,6 @@
 // such as the one stubs/edc_terminal.py links), and a background thread buffers what arrives and
 // raises DataReceived. Only the members that ElectronicFundTransferForm uses are here; the line
 // settings are kept but not applied, as a pseudo-terminal in raw mode has no line.
-using System.IO;
 using System.Threading;
 
 namespace System.IO.Ports
@@ -12,7 +11,6 @@ namespace System.IO.Ports
     public class SerialPort
     {
         private FileStream _stream;
-        private Thread _reader;
         private MemoryStream _received = new MemoryStream();
         private int _readPos;
 
@@ -37,9 +35,9 @@ namespace System.IO.Ports
             if (IsOpen)
                 throw new InvalidOperationException("The port is already open.");
             _stream = new FileStream(PortName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
-            _reader = new Thread(ReadLoop);
-            _reader.IsBackground = true;
-            _reader.Start(_stream);
+            Thread reader = new Thread(ReadLoop);
+            reader.IsBackground = true;
+            reader.Start(_stream);
         }
 
         /// <summary>
