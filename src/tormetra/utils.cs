@@ -600,9 +600,8 @@ namespace tormetra
 		public static string HexToDec(string cHex)
 		{
 	        double temporaryDEC = 0;
-	        // cnt is an int, so beyond eight digits (16^8) it overflows, and the higher digits
-	        // come out wrong.
-	        int cnt = 1;
+	        // cnt is a double, as a digit of 8 or more times 16^7 already passes int's range.
+	        double cnt = 1;
 			
 			for (int ii = cHex.Length; ii >= 1; ii--) {
 				switch (cHex.Substring(ii - 1, 1).ToUpper()) {

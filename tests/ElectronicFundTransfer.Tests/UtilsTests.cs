@@ -44,6 +44,7 @@ namespace ElectronicFundTransfer.Tests
         {
             Assert.Equal("31", utils.HexToDec("1F"));
             Assert.Equal("65535", utils.HexToDec("ffff"));
+            Assert.Equal("4294967295", utils.HexToDec("FFFFFFFF"));
             Assert.Equal("0", utils.HexToDec(""));
         }
 
