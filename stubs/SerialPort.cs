@@ -4,6 +4,7 @@
 // such as the one stubs/edc_terminal.py links), and a background thread buffers what arrives and
 // raises DataReceived. Only the members that ElectronicFundTransferForm uses are here; the line
 // settings are kept but not applied, as a pseudo-terminal in raw mode has no line.
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace System.IO.Ports
@@ -22,19 +23,25 @@ namespace System.IO.Ports
 
         public event SerialDataReceivedEventHandler DataReceived;
 
+        [DllImport("libc")]
+        private static extern int tcflush(int fd, int queue);
+        private const int TCIFLUSH = 0;
+
         public bool IsOpen
         {
             get { return _stream != null; }
         }
 
         /// <summary>
-        /// Throws, as the real port does, when the port can't be opened.
+        /// Throws, as the real port does, when the port can't be opened. Like a port's driver, it
+        /// starts with nothing received: what came down the line while no one had it open is dropped.
         /// </summary>
         public void Open()
         {
             if (IsOpen)
                 throw new InvalidOperationException("The port is already open.");
             _stream = new FileStream(PortName, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            tcflush((int)_stream.SafeFileHandle.DangerousGetHandle(), TCIFLUSH);
             Thread reader = new Thread(ReadLoop);
             reader.IsBackground = true;
             reader.Start(_stream);
@@ -42,7 +49,8 @@ namespace System.IO.Ports
 
         /// <summary>
         /// Raises DataReceived on the reader thread after each read, so a handler finds at least
-        /// the bytes that raised it.
+        /// the bytes that raised it. What is read after Close is dropped, as a closed port raises
+        /// nothing.
         /// </summary>
         private void ReadLoop(object stream)
         {
@@ -50,7 +58,7 @@ namespace System.IO.Ports
             try
             {
                 int n;
-                while ((n = ((FileStream)stream).Read(buffer, 0, buffer.Length)) > 0)
+                while ((n = ((FileStream)stream).Read(buffer, 0, buffer.Length)) > 0 && _stream == stream)
                 {
                     lock (_received)
                         _received.Write(buffer, 0, n);

@@ -5,9 +5,10 @@ There is no terminal here, so this program plays one: it opens a pseudo-terminal
 links the port end at PATH for the dialog to open (through stubs/SerialPort.cs), and answers the
 request frames that ElectronicFundTransferForm.ExecuteProcess builds, as ../shared/edc-protocol.md
 lays them out. Replies are computed from the request and the terminal's own batch; nothing is
-sent to a bank. With --silent it takes requests and answers nothing, like a terminal switched off.
+sent to a bank. With --silent it takes requests and answers nothing, like a terminal switched off;
+with --trickle MS it sends each reply a byte at a time, MS milliseconds apart, as a slow line does.
 
-    python3 stubs/edc_terminal.py PATH [--silent]
+    python3 stubs/edc_terminal.py PATH [--silent] [--trickle MS]
 """
 import argparse
 import datetime
@@ -144,7 +145,7 @@ def reply(request, data):
     return bytes([STX]) + body + crc16(body).to_bytes(2, "big") + bytes([ETX])
 
 
-def serve(port, silent):
+def serve(port, silent, trickle):
     terminal = Terminal()
     buffer = bytearray()
     while True:
@@ -157,13 +158,20 @@ def serve(port, silent):
             data = terminal.reply_data(request[6], request)
             if data is not None:
                 time.sleep(1)
-                os.write(port, reply(request, data))
+                frame = reply(request, data)
+                if trickle:
+                    for i in range(len(frame)):
+                        time.sleep(trickle / 1000)
+                        os.write(port, frame[i:i + 1])
+                else:
+                    os.write(port, frame)
 
 
 def main():
     parser = argparse.ArgumentParser(description="EDC card terminal stand-in on a pseudo-terminal")
     parser.add_argument("path", help="where to link the port end, for the dialog's port argument")
     parser.add_argument("--silent", action="store_true", help="take requests and answer nothing")
+    parser.add_argument("--trickle", type=int, default=0, metavar="MS", help="send replies a byte every MS ms")
     args = parser.parse_args()
     master, slave = pty.openpty()
     tty.setraw(slave)
@@ -172,7 +180,7 @@ def main():
     os.symlink(os.ttyname(slave), args.path)
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     try:
-        serve(master, args.silent)
+        serve(master, args.silent, args.trickle)
     except KeyboardInterrupt:
         pass
     finally:

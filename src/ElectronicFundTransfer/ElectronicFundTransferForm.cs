@@ -255,7 +255,7 @@ namespace ElectronicFundTransfer
         private static void ConvertSettlement()
         {
             string[] sSpliited = tormetra.utils.SplitString((string)cHexData, new char[] { ' ' });
-            string[] sResult = new string[100];
+            string[] sResult = new string[23 + 15 * 98];
             int iBatch = 0;
             // Offsets count from the first byte received: index 2 is taken as the sequence number,
             // source at 3–4, destination at 5–6, command at 7, and length at 8–9, which is
@@ -334,8 +334,8 @@ namespace ElectronicFundTransfer
                 sResult[22] = "00";
                 iSPos += 2;
 
-                // Further hosts start at slot 23 in steps of 15 (23, 38, 53, ...). With 100 slots,
-                // six hosts fit; a seventh throws and ends in the catch.
+                // Further hosts start at slot 23 in steps of 15 (23, 38, 53, ...), with room for
+                // the 99 hosts that the packed count can give.
                 if (iBatch > 1)
                 {
                     int j = 23;
@@ -391,7 +391,10 @@ namespace ElectronicFundTransfer
             }
             catch (Exception exc)
             {
+                // A reply that ends early or holds an unreadable field is reported as too short.
+                writeToFile(cOutputFile, GetEnumValue(ErroCode.Err_IncorrectDataReceivedFormat).ToString());
                 MessageBox.Show(exc.Message);
+                return;
             }
             string sDspMerchant = string.Empty;
             // In this method the iResp constants index the settlement layout only by their
@@ -608,10 +611,12 @@ namespace ElectronicFundTransfer
                 }
                 catch (IndexOutOfRangeException)
                 {
+                    writeToFile(cOutputFile, GetEnumValue(ErroCode.Err_IncorrectDataReceivedFormat).ToString());
                     MessageBox.Show("Error code : -50");
                 }
                 catch (Exception exc)
                 {
+                    writeToFile(cOutputFile, GetEnumValue(ErroCode.Err_IncorrectDataReceivedFormat).ToString());
                     MessageBox.Show(exc.Message);
                 }
             }
@@ -851,7 +856,7 @@ namespace ElectronicFundTransfer
                     if (!bTmpResult && bCmdType < 0xE1 && ControlHelper.isBelow1() && cHexData.Length > 30)
                     {
                         // When the last DataReceived read returned zero bytes, the total is copied
-                        // into bytes so the check below can still pass.
+                        // into bytes for the debug trace.
                         if (bytes == 0 && iTotBytes != 0)
                         {
                             bytes = iTotBytes;
@@ -875,7 +880,7 @@ namespace ElectronicFundTransfer
                         }
                     }
                 }
-                if (bytes != 0 && bTmpResult)
+                if (iTotBytes != 0 && bTmpResult)
                 {
                     try
                     {
@@ -908,9 +913,10 @@ namespace ElectronicFundTransfer
             closeTimer();
             try
             {
-                // Zero or one byte counts as no reply and reports Err_System_Time_Out. Anything
-                // longer is parsed as received. The wait loop in fm_EDC_Shown closes the form.
-                if (bytes <= 1)
+                // Zero or one byte in all counts as no reply and reports Err_System_Time_Out.
+                // Anything longer is parsed as received. The wait loop in fm_EDC_Shown closes the
+                // form.
+                if (iTotBytes <= 1)
                 {
                     writeToFile(cOutputFile, GetEnumValue(ErroCode.Err_System_Time_Out).ToString());
                 }
@@ -1020,6 +1026,7 @@ namespace ElectronicFundTransfer
                     if (!ExecuteProcess()) //Prepare and send request data
                     {
                         writeToFile(cOutputFile, GetEnumValue(ErroCode.Err_CRC).ToString());
+                        bExit = true;
                     }
                 }
                 else
@@ -1041,9 +1048,10 @@ namespace ElectronicFundTransfer
 
         private void fm_EDC_FormClosing(object sender, FormClosingEventArgs e)
         {
-            comport.Close();
-            // Every close attempt closes the port, but the window stays open until an outcome has
-            // set bExit.
+            // The window and the port stay open until an outcome has set bExit, so a reply can
+            // still arrive after a refused close.
+            if (bExit)
+                comport.Close();
             e.Cancel = !bExit;
         }
 

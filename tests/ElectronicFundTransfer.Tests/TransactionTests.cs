@@ -7,8 +7,8 @@ using Xunit;
 namespace ElectronicFundTransfer.Tests
 {
     /// <summary>
-    /// Two terminal stand-ins (stubs/edc_terminal.py) for the whole class: one that answers, whose
-    /// batch the tests share one at a time, and a silent one.
+    /// Three terminal stand-ins (stubs/edc_terminal.py) for the whole class: one that answers, whose
+    /// batch the tests share one at a time, a silent one, and one that sends a byte every 20 ms.
     /// </summary>
     public class Terminals : IDisposable
     {
@@ -25,14 +25,16 @@ namespace ElectronicFundTransfer.Tests
             _terminals = new[]
             {
                 Process.Start(new ProcessStartInfo("python3", script + " " + Port) { UseShellExecute = false }),
-                Process.Start(new ProcessStartInfo("python3", script + " " + SilentPort + " --silent") { UseShellExecute = false })
+                Process.Start(new ProcessStartInfo("python3", script + " " + SilentPort + " --silent") { UseShellExecute = false }),
+                Process.Start(new ProcessStartInfo("python3", script + " " + SlowPort + " --trickle 20") { UseShellExecute = false })
             };
-            for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(SilentPort)); i++)
+            for (int i = 0; i < 100 && !(File.Exists(Port) && File.Exists(SilentPort) && File.Exists(SlowPort)); i++)
                 Thread.Sleep(100);
         }
 
         public string Port { get { return Path.Combine(Dir, "ttyEDC"); } }
         public string SilentPort { get { return Path.Combine(Dir, "ttySilent"); } }
+        public string SlowPort { get { return Path.Combine(Dir, "ttySlow"); } }
 
         public void Dispose()
         {
@@ -157,17 +159,63 @@ namespace ElectronicFundTransfer.Tests
         {
             using (Process program = Start(_terminals.SilentPort, "A1 1.00 0 4111111111111111 A 01 1000,30000"))
             {
-                string window = "";
-                for (int i = 0; i < 100 && window == ""; i++)
-                {
-                    Thread.Sleep(200);
-                    window = Xdotool("search --name \"\\[ Sale \\]\"").Trim();
-                }
-                Xdotool("windowfocus --sync " + window + " key space");
+                Xdotool("windowfocus --sync " + Window("\\[ Sale \\]") + " key space");
 
                 Assert.True(program.WaitForExit(20000), "Cancel did not end the program");
             }
             Assert.Equal("-6", File.ReadAllLines(Output)[0]);
+        }
+
+        [Fact]
+        public void CloseBoxWhileWaiting_IsRefused_AndTheReplyStillArrives()
+        {
+            using (Process program = Start(_terminals.Port, "A1 1.00 0 4111111111111111 A 01 1000,10000"))
+            {
+                Window("Waiting for response");
+                // What a window manager sends when the close box is clicked.
+                string close = "from Xlib import display, protocol, X; import sys; d = display.Display(); "
+                    + "w = d.create_resource_object('window', int(sys.argv[1])); w.send_event(protocol.event.ClientMessage("
+                    + "window=w, client_type=d.intern_atom('WM_PROTOCOLS'), data=(32, [d.intern_atom('WM_DELETE_WINDOW'), X.CurrentTime, 0, 0, 0]))); d.flush()";
+                Process.Start("/usr/bin/python3", "-c \"" + close + "\" " + Window("\\[ Sale \\]")).WaitForExit();
+
+                Assert.True(program.WaitForExit(20000), "the program did not end by itself");
+            }
+            Assert.Equal("00", File.ReadAllLines(Output)[0]);
+        }
+
+        [Fact]
+        public void ReplyWhoseLastReadIsOneByte_IsTakenAtTheOverallTimeout()
+        {
+            // The inner check would come after the overall limit, by which the whole echo reply is in.
+            Assert.Equal("0", Run(_terminals.SlowPort, "E1 0 0 0 X 01 10000,3000")[0]);
+        }
+
+        [Fact]
+        public void ReplyCutShortByTheOverallTimeout_WritesTooShort_ForASaleAndASettlement()
+        {
+            // The sale stands in the terminal's batch all the same, so there is a host to settle.
+            foreach (string arguments in new[] { "A1 1.00 0 4111111111111111 A 01", "A3 0 0 0 X 01" })
+                using (Process program = Start(_terminals.SlowPort, arguments + " 10000,2000"))
+                {
+                    // The reply's fault is shown in a message box, which the cashier closes.
+                    Xdotool("windowfocus --sync " + Window("^OK$") + " key space");
+
+                    Assert.True(program.WaitForExit(20000), "the program did not end by itself");
+                    Assert.Equal("-5", File.ReadAllLines(Output)[0]);
+                    // The rest of the reply still comes down the line, to no one.
+                    Thread.Sleep(1500);
+                }
+        }
+
+        private static string Window(string name)
+        {
+            string window = "";
+            for (int i = 0; i < 100 && window == ""; i++)
+            {
+                Thread.Sleep(200);
+                window = Xdotool("search --name \"" + name + "\"").Trim();
+            }
+            return window;
         }
 
         private static string Xdotool(string arguments)
