@@ -20,7 +20,7 @@ namespace tormetra
 			s = s.Replace(" ", "");
 	        byte[] buffer = new byte[s.Length / 2];
 	        for (int i = 0; i < s.Length; i += 2)
-	            buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+	            buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
 	        return buffer;
 		}
 
@@ -34,10 +34,8 @@ namespace tormetra
 			
 		  	foreach (char c in asciiString)
 		  	{
-				int tmp = c;
-				// Going through ToString and ToUInt32 only turns the char code back into a number;
-				// codes above 0xFF print more than two digits.
-				hex += String.Format("{0:x2} ", (uint)System.Convert.ToUInt32(tmp.ToString()));
+				// Codes above 0xFF print more than two digits.
+				hex += String.Format("{0:x2} ", (uint)c);
 		  	}
 		  	
 			return hex.Trim();
@@ -122,8 +120,6 @@ namespace tormetra
 		public static int iCTRL_CalcCRC(ref byte[] cData, int iStartPos, int iCRCPos)
 		{                
 	        int crc_full = 0;
-	        char[] crc = new char[3] { '\0', '\0', '\0' };
-	        char[] crcPacket = new char[3] { '\0', '\0', '\0' };
 	       
 	        // Copies only the covered range, so the CRC bytes themselves are never part of the
 	        // input.
@@ -138,7 +134,6 @@ namespace tormetra
 	        int cDataLength = bData.Length;            
 	        // Starts the CRC at 0, so the receiving side must use the same starting value.
 	        int crc_accum = 0;        
-	        int iRet = 0;
 	 
 	        // Rebuilds the table on every call; the result is the same because the table is
 	        // deterministic.
@@ -149,8 +144,6 @@ namespace tormetra
 	        	crc_accum = update_crc_16(crc_accum, bData[crc_full]);                             		                        	
 	        }
 	        
-	        crc[1] = (char)((crc_accum & 0xff));
-	        crc[0] = (char)(crc_accum >> 8 );              
 	        // Low byte goes one past iCRCPos, and iCRCPos is restored before the high byte is
 	        // written at iCRCPos.
 	        iCRCPos++;
@@ -158,7 +151,7 @@ namespace tormetra
 	        iCRCPos--;
 	        cData[iCRCPos] = (byte)(crc_accum >> 8);
 	        
-	        return iRet;
+	        return 0;
 		}
 		
 		/// <summary>
@@ -546,10 +539,6 @@ namespace tormetra
 				tempReturn ="~";
 			}
 			
-			if (temporaryCHAR == "20") {
-				tempReturn =" ";
-			}
-			
 			
 			
 			return tempReturn;	
@@ -568,14 +557,12 @@ namespace tormetra
 			string tempHex = cHex;
 			
 			int i = 0x0;
-			short j = 0x1;
 			
 			// i counts consumed hex digits, two per pass, so the loop stops after 0x20 = 32
 			// digits.
 			while (!(i == 0x20)) {
-				// j stays 1, so each pass reads the front two digits and then removes them from
-				// tempHex.
-				temporaryCHAR = tempHex.Substring(j - 1, 2);
+				// Each pass reads the front two digits and then removes them from tempHex.
+				temporaryCHAR = tempHex.Substring(0, 2);
 				tempHex = tempHex.Substring(2);
 				
 				if (tempReturn=="") {
@@ -654,11 +641,11 @@ namespace tormetra
 						temporaryDEC += (15 * cnt);
 						break;
         		}
-        		cnt *= System.Convert.ToInt32(16);
+        		cnt *= 16;
         	}
 			
 			// Str puts a leading space before positive numbers; Trim removes it.
-			return (Conversion.Str((object) temporaryDEC)).Trim();
+			return (Conversion.Str(temporaryDEC)).Trim();
 		}
 		
 		/// <summary>
@@ -1049,10 +1036,6 @@ namespace tormetra
 			if (temporaryHex == "~") {
 				tempReturn="7E";
 			}
-
-			if (temporaryHex == " ") {
-				tempReturn="20";
-			}
 			
 			return tempReturn;		
 		}
@@ -1077,12 +1060,11 @@ namespace tormetra
 			string tempString = cString;
 			
 			short numsplit = 0x0;
-			short splitspot = 0x1;
 			
 			// Takes one character from the front on each pass; after padding or cutting, the
 			// string holds exactly iLength characters, so it never runs short.
 			while (!(numsplit == iLength)) {
-				string temporaryHex = tempString.Substring(splitspot - 1, 1);
+				string temporaryHex = tempString.Substring(0, 1);
 				
 				tempString = tempString.Substring(1);
 				
@@ -1117,8 +1099,7 @@ namespace tormetra
 			
 		  	foreach (char c in asciiString)
 		  	{
-				int tmp = c;
-				hex += String.Format(format, (uint)System.Convert.ToUInt32(tmp.ToString()));
+				hex += String.Format(format, (uint)c);
 		  	}
 		  	
 		  	// Drops the separator added after the last code.
