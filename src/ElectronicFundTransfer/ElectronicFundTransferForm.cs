@@ -240,7 +240,7 @@ namespace ElectronicFundTransfer
         }
         private static void ConvertEcho()
         {
-            string[] sSpliited = tormetra.utils.SplitString((string)cHexData, new char[] { ' ' });
+            string[] sSpliited = tormetra.utils.SplitString(cHexData, new char[] { ' ' });
             // Index 7 is the command byte in the reply layout used by the other converters.
             // Anything shorter or different reports Err_General.
             if (sSpliited.Length >= 8 && sSpliited[7] == "E1")
@@ -254,7 +254,7 @@ namespace ElectronicFundTransfer
         }
         private static void ConvertSettlement()
         {
-            string[] sSpliited = tormetra.utils.SplitString((string)cHexData, new char[] { ' ' });
+            string[] sSpliited = tormetra.utils.SplitString(cHexData, new char[] { ' ' });
             string[] sResult = new string[23 + 15 * 98];
             int iBatch = 0;
             // Offsets count from the first byte received: index 2 is taken as the sequence number,
@@ -488,13 +488,12 @@ namespace ElectronicFundTransfer
 
         private static void ConvertSaleVoidRefund()
         {
-            string[] sSpliited = tormetra.utils.SplitString((string)cHexData, new char[] { ' ' });
+            string[] sSpliited = tormetra.utils.SplitString(cHexData, new char[] { ' ' });
             string sOut;
             // With aResult still empty this writes "-5", then 27 blank lines, keeping the file at
             // 28 lines.
             if (sSpliited.Length < 8)
             {
-                sOut = string.Empty;
                 sOut = GetEnumValue(ErroCode.Err_IncorrectDataReceivedFormat).ToString();
                 foreach (string s in aResult)
                 {
@@ -708,8 +707,7 @@ namespace ElectronicFundTransfer
             string hex = "";
             foreach (char c in asciiString)
             {
-                int tmp = c;
-                hex += String.Format("{0:x2} ", Convert.ToUInt32(tmp.ToString()));
+                hex += String.Format("{0:x2} ", (uint)c);
             }
             return hex.Trim();
         }
@@ -861,7 +859,7 @@ namespace ElectronicFundTransfer
                         {
                             bytes = iTotBytes;
                         }
-                        string[] sSpliited = tormetra.utils.SplitString((string)cHexData, new char[] { ' ' });
+                        string[] sSpliited = tormetra.utils.SplitString(cHexData, new char[] { ' ' });
                         // The two data-length bytes at indexes 8 and 9 are joined and read as
                         // decimal digits. The reply counts as complete once index 9 + length + 3
                         // holds 03: the data fills 10..9+length, two bytes follow it, then ETX.
