@@ -397,38 +397,35 @@ namespace ElectronicFundTransfer
                 return;
             }
             string sDspMerchant = string.Empty;
-            // In this method the iResp constants index the settlement layout only by their
-            // numbers: 9 is host 1's status, 12 its date/time, 11 and 10 its two texts, 18 a
-            // 3-byte field, and 13–16 its counts and totals.
-            if (sResult[iRespMerchantID] == "00")
+            if (sResult[9] == "00")
             {
                 string cStr15 = new string(' ', 15);
-                sDspMerchant = sDspMerchant + "Date/Time   : " + sResult[iRespPANLen] + "\r\n";
-                sDspMerchant = sDspMerchant + "MERCHANT ID : " + sResult[iRespTransAmt] + "\r\n";
-                sDspMerchant = sDspMerchant + "TERMINAL ID : " + sResult[iRespTransDateTime] + "\r\n";
-                sDspMerchant = sDspMerchant + "BATCH NUM   : " + sResult[iRespInv] + "\r\n";
+                sDspMerchant = sDspMerchant + "Date/Time   : " + sResult[12] + "\r\n";
+                sDspMerchant = sDspMerchant + "MERCHANT ID : " + sResult[11] + "\r\n";
+                sDspMerchant = sDspMerchant + "TERMINAL ID : " + sResult[10] + "\r\n";
+                sDspMerchant = sDspMerchant + "BATCH NUM   : " + sResult[18] + "\r\n";
                 sDspMerchant = sDspMerchant + "HOST        : " + sResult[8] + "\r\n\r\n";
 
                 sDspMerchant = sDspMerchant + "GRAND TOTALS :\r\n";
                 sDspMerchant = sDspMerchant + cStr15 + "COUNT" + cStr15 + "TOTAL\r\n";
 
                 int iCnt;
-                iCnt = int.Parse(sResult[iRespCardPAN]);
-                sDspMerchant = sDspMerchant + "SALES" + iCnt.ToString().PadLeft(13) + "     RM" + decimal.Parse(sResult[iRespCardType]).ToString("#,0.00;(#,0.00)").PadLeft(15) + "\r\n";
+                iCnt = int.Parse(sResult[13]);
+                sDspMerchant = sDspMerchant + "SALES" + iCnt.ToString().PadLeft(13) + "     RM" + decimal.Parse(sResult[14]).ToString("#,0.00;(#,0.00)").PadLeft(15) + "\r\n";
                 iCnt = int.Parse(sResult[15]);
                 sDspMerchant = sDspMerchant + "REFUNDS" + iCnt.ToString().PadLeft(11) + "     RM" + decimal.Parse(sResult[16]).ToString("#,0.00;(#,0.00)").PadLeft(15) + "\r\n\r\n";
 
                 #region display/output other merchant
                 // Hosts 2–4 are printed only when their status slot (24, 39, 54) holds "00". Hosts
                 // beyond the fourth are parsed but never shown.
-                if (iBatch > 1 && sResult[iRespOthDtlLen] == "00")
+                if (iBatch > 1 && sResult[24] == "00")
                 {
                     sDspMerchant = sDspMerchant + new string('-', 40) + "\r\n\r\n";
-                    sDspMerchant = sDspMerchant + "Date/Time   : " + sResult[iRespETX] + "\r\n";
-                    sDspMerchant = sDspMerchant + "MERCHANT ID : " + sResult[iRespCRC] + "\r\n";
-                    sDspMerchant = sDspMerchant + "TERMINAL ID : " + sResult[iRespOthDtl] + "\r\n";
+                    sDspMerchant = sDspMerchant + "Date/Time   : " + sResult[27] + "\r\n";
+                    sDspMerchant = sDspMerchant + "MERCHANT ID : " + sResult[26] + "\r\n";
+                    sDspMerchant = sDspMerchant + "TERMINAL ID : " + sResult[25] + "\r\n";
                     sDspMerchant = sDspMerchant + "BATCH NUM   : " + sResult[33] + "\r\n";
-                    sDspMerchant = sDspMerchant + "HOST        : " + sResult[iRespTC] + "\r\n\r\n";
+                    sDspMerchant = sDspMerchant + "HOST        : " + sResult[23] + "\r\n\r\n";
 
                     sDspMerchant = sDspMerchant + "GRAND TOTALS :\r\n";
                     sDspMerchant = sDspMerchant + cStr15 + "COUNT" + cStr15 + "TOTAL\r\n";
@@ -482,7 +479,7 @@ namespace ElectronicFundTransfer
             {
                 // When host 1's status is not "00", that status text alone becomes the output
                 // file.
-                writeToFile(cOutputFile, sResult[iRespMerchantID]);
+                writeToFile(cOutputFile, sResult[9]);
             }
         }
 
