@@ -33,9 +33,9 @@ namespace ElectronicFundTransfer
             Err_General = -9,
             Err_Settlement_Empty = -15
         }
-        private static int GetEnumValue(ErroCode str)
+        private static int GetEnumValue(ErroCode code)
         {
-            return (int)str;
+            return (int)code;
         }
         private static string[] aAllParam;
         /// <summary>
@@ -752,19 +752,19 @@ namespace ElectronicFundTransfer
             bSendReq[8] = Convert.ToByte(sLen[1], 16); //Data Length 2 bytes
             // Argument 10 is scaled by 100 and packed as six pairs of decimal digits: "123.45"
             // becomes 12345 and is sent as 00 00 00 01 23 45.
-            byte[] bTransDateTime = utils.HexStringToByteArray(string.Format("{0:00 00 00 00 00 00}", double.Parse(aAllParam[10]) * 100));
+            byte[] bTransAmt = utils.HexStringToByteArray(string.Format("{0:00 00 00 00 00 00}", double.Parse(aAllParam[10]) * 100));
             int j = 9;
-            foreach (byte b in bTransDateTime)
+            foreach (byte b in bTransAmt)
             {
                 bSendReq[j] = b;
                 j++;
             }
             // Argument 11 must be a whole number below 1000000; 1234 is sent as 00 12 34.
-            string sAmt = string.Format("{0:00 00 00}", int.Parse(aAllParam[11]));
-            string[] sAmtArr = utils.SplitString(sAmt, new char[] { ' ' });
-            bSendReq[j] = Convert.ToByte(sAmtArr[0], 16); j++;
-            bSendReq[j] = Convert.ToByte(sAmtArr[1], 16); j++;
-            bSendReq[j] = Convert.ToByte(sAmtArr[2], 16); j++;
+            string sInv = string.Format("{0:00 00 00}", int.Parse(aAllParam[11]));
+            string[] sInvArr = utils.SplitString(sInv, new char[] { ' ' });
+            bSendReq[j] = Convert.ToByte(sInvArr[0], 16); j++;
+            bSendReq[j] = Convert.ToByte(sInvArr[1], 16); j++;
+            bSendReq[j] = Convert.ToByte(sInvArr[2], 16); j++;
             //Card PAN number length
             bSendReq[j] = Convert.ToByte(aAllParam[12].Length.ToString(), 16); j++;
             //Card PAN number
@@ -862,9 +862,9 @@ namespace ElectronicFundTransfer
                         // holds 03: the data fills 10..9+length, two bytes follow it, then ETX.
                         // Example: "00 45" gives 45, so index 57 must be "03". Bytes after that
                         // ETX do not block completion.
-                        int iPanLen = int.Parse(sSpliited[8] + sSpliited[9]);
+                        int iDataLen = int.Parse(sSpliited[8] + sSpliited[9]);
                         //check if length has >= all fields and last one has value 03 (ETX)
-                        if (sSpliited.Length >= 9 + iPanLen + 3 + 1 && sSpliited[9 + iPanLen + 3] == "03")
+                        if (sSpliited.Length >= 9 + iDataLen + 3 + 1 && sSpliited[9 + iDataLen + 3] == "03")
                         {
                             bTmpResult = true;
                         }
